@@ -49,12 +49,12 @@ namespace UpdFw
             Environment.Exit(0);
         }
 
-        private void SaveResourceToDisc(byte[] resource, string recourceFile)
+        private void SaveResourceToDisc(byte[] resource, string resourceFile)
         {
             // The old copy is removed first because FileMode.CreateNew throws if the file already
             // exists.
-            File.Delete(recourceFile);
-            Stream stream = new FileStream(recourceFile, FileMode.CreateNew, FileAccess.Write, FileShare.Write);
+            File.Delete(resourceFile);
+            Stream stream = new FileStream(resourceFile, FileMode.CreateNew, FileAccess.Write, FileShare.Write);
             stream.Write(resource, 0, resource.Length);
             stream.Close();
         }
