@@ -130,10 +130,6 @@ namespace UpdFw
                     string dispName;
                     string dispVer;
 
-                    rReadSubkey = "";
-                    dispName = "";
-                    dispVer = "";
-
                     rReadSubkey = UninstallRegroot + "\\" + key;
                     try
                     {
